@@ -442,9 +442,13 @@ namespace AlroTo
         {
             try
             {
-                // The form closes only after ClientProtection.Start returns; any exception keeps
-                // the launcher open and shows a message box.
+                // The display preference is applied before anything starts, and the form closes
+                // only after the guard and then the client have started; any exception keeps the
+                // launcher open and shows a message box.
+                string system = System.IO.Path.Combine(_clientDir, "system");
+                ClientDisplayOptions.Apply(system);
                 ClientProtection.Start(_clientDir);
+                Process.Start(new ProcessStartInfo(System.IO.Path.Combine(system, "L2.exe"), ClientLaunchOptions.ReadArguments()) { WorkingDirectory = system, UseShellExecute = true });
                 Close();
             }
             catch (Exception e) { MessageBox.Show(this, "Couldn't start Lineage II: " + e.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
