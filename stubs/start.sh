@@ -2,7 +2,8 @@
 # Builds the launcher and the stand-ins, lays out run/published (the stand-in update server's
 # folder: the news, the guard and the game client) and run/client (the game client and a
 # system/Option.ini), starts the stand-in login and update servers, and runs the launcher against
-# them. Extra arguments go to the launcher; the servers stop when it closes.
+# them. Extra arguments go to the launcher; the servers stop when it closes, and after a
+# self-update when the restarted launcher closes.
 set -e
 cd "$(dirname "$0")/.."
 port=${PORT:-8080}
@@ -20,3 +21,4 @@ bash stubs/update-server.sh run/published "$port" & update=$!
 trap 'kill $login $update' EXIT
 sleep 1
 mono "${LAUNCHER:-src/bin/Release/net48/AlroTo.exe}" --server=127.0.0.1 --update-url=http://127.0.0.1:$port/ --client=run/client "$@"
+while pgrep -f -- "--update-url=http://127.0.0.1:$port/" >/dev/null; do sleep 1; done
