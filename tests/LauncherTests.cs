@@ -9,7 +9,7 @@ using static AlroTo.Tests.Helpers;
 
 namespace AlroTo.Tests
 {
-    public class LauncherFormTests
+    public class LauncherTests
     {
         private static readonly string NoServer = "http://127.0.0.1:" + FreePort() + "/";
 
@@ -121,14 +121,59 @@ namespace AlroTo.Tests
                 Assert.True(form.IsDisposed);
             }
             finally { File.Delete(display); File.Delete(clock); }
-            var guard = Path.Combine(client, "AlroToGuard.exe.log");
-            var game = Path.Combine(client, "L2.exe.log");
-            Until(() => File.Exists(guard) && File.Exists(game));
-            Assert.Equal("AlroToGuard.exe | " + client + " | " + client + "\n", File.ReadAllText(guard));
-            Assert.Equal("L2.exe | -CPUSPEED=2400.5 | " + Path.Combine(client, "system") + "\n", File.ReadAllText(game));
+            System.Func<string, string> log = name => File.Exists(Path.Combine(client, name)) ? File.ReadAllText(Path.Combine(client, name)) : "";
+            Until(() => log("AlroToGuard.exe.log").EndsWith("\n") && log("L2.exe.log").EndsWith("\n"));
+            Assert.Equal("AlroToGuard.exe | " + client + " | " + client + "\n", log("AlroToGuard.exe.log"));
+            Assert.Equal("L2.exe | -CPUSPEED=2400.5 | " + Path.Combine(client, "system") + "\n", log("L2.exe.log"));
             Assert.Equal("[Video]\r\nGamePlayViewportX=1920\r\nGamePlayViewportY=1080\r\nStartupFullScreen=False\r\n[Sound]\r\nVolume=5\r\n", File.ReadAllText(ini));
             using (var layers = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers"))
                 Assert.Equal("~ DPIUNAWARE", layers.GetValue(Path.Combine(client, "system", "L2.exe")));
+        }
+
+        [Fact]
+        public void NewerLauncherReplacesTheRunningOneWhichLeavesAnOldCopy()
+        {
+            var client = Client();
+            var self = Write(client, "AlroTo.exe", "running build");
+            using (var server = new UpdateServer("AlroTo.exe", "newer build"))
+                Assert.Null(new Updater(server.Url, client, self).Run());
+            Assert.Equal("newer build", File.ReadAllText(self));
+            Assert.Equal("running build", File.ReadAllText(self + ".old"));
+            Updater.TryDelete(self + ".old");
+            Assert.False(File.Exists(self + ".old"));
+            Updater.TryDelete(self + ".old");
+        }
+
+        [Fact]
+        public void GuardWithOtherBytesIsRefused()
+        {
+            var client = Client();
+            Write(client, "protection/AlroToGuard.exe", "not the published guard");
+            Assert.Throws<InvalidDataException>(() => ClientProtection.Start(client));
+        }
+
+        [Fact]
+        public void PreferencesTakeOnlyPlainValuesInRange()
+        {
+            Assert.Equal("-CPUSPEED=2400.5", ClientLaunchOptions.FromClockMhz(" 2400.5\n"));
+            foreach (var text in new[] { null, "-2400", "2,400", "99", "10001" })
+                Assert.Equal("", ClientLaunchOptions.FromClockMhz(text));
+            int width, height;
+            Assert.True(ClientDisplayOptions.TryParseSize("1920X1080\n", out width, out height));
+            Assert.Equal(new[] { 1920, 1080 }, new[] { width, height });
+            foreach (var text in new[] { "1920 x 1080", "1920x", "639x480", "+800x600" })
+                Assert.False(ClientDisplayOptions.TryParseSize(text, out width, out height));
+        }
+
+        [Fact]
+        public void DisplayOptionsRewriteOnlyTheirOwnEntries()
+        {
+            Assert.Equal("~ RUNASADMIN DPIUNAWARE", ClientDisplayOptions.SystemScalingFlags("~ RUNASADMIN HIGHDPIAWARE"));
+            var ini = "[Game]\nGamePlayViewportX=1\n[video]\n  GamePlayViewportX = 800\r\nGamePlayViewportY=600\nStartupFullScreen=True\n[Sound]\nStartupFullScreen=True\n";
+            Assert.Equal("[Game]\nGamePlayViewportX=1\n[video]\n  GamePlayViewportX = 1920\r\nGamePlayViewportY=1080\nStartupFullScreen=False\n[Sound]\nStartupFullScreen=True\n",
+                ClientDisplayOptions.UpdateVideoOptions(ini, 1920, 1080));
+            Assert.Throws<InvalidDataException>(() => ClientDisplayOptions.UpdateVideoOptions("[Game]\nGamePlayViewportX=800\n", 1920, 1080));
+            Assert.Throws<InvalidDataException>(() => ClientDisplayOptions.UpdateVideoOptions("[Video]\nGamePlayViewportX=800\nGamePlayViewportY=600\n", 1920, 1080));
         }
     }
 }
