@@ -428,8 +428,9 @@ namespace AlroTo
             if (message == null)                                        // launcher updated itself: hand over
             {
                 // Restarts the same executable and wraps each original argument in quotes, so
-                // paths containing spaces arrive intact.
-                Process.Start(_selfPath, string.Join(" ", _args.Select(a => "\"" + a + "\"")));
+                // paths containing spaces arrive intact; trailing backslashes are doubled so they
+                // don't escape the closing quote.
+                Process.Start(_selfPath, string.Join(" ", _args.Select(a => "\"" + a + new string('\\', a.Length - a.TrimEnd('\\').Length) + "\"")));
                 Close();
                 return;
             }
