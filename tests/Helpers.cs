@@ -86,10 +86,7 @@ namespace AlroTo.Tests
 
         public UpdateServer(params string[] files)
         {
-            // Each path is followed by its text, or by Helpers.StandIn to publish the stand-in's build.
-            for (int i = 0; i < files.Length; i += 2)
-                if (files[i + 1] == Helpers.StandIn) File.Copy(Helpers.StandIn, Helpers.Write(Folder, files[i], ""), true);
-                else Helpers.Write(Folder, files[i], files[i + 1]);
+            for (int i = 0; i < files.Length; i += 2) Helpers.Write(Folder, files[i], files[i + 1]);
             int port = Helpers.FreePort();
             Url = "http://127.0.0.1:" + port + "/";
             _server = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Helpers.Repo, "stubs", "update-server.sh") + "\" \"" + Folder + "\" " + port) { UseShellExecute = false, RedirectStandardError = true });

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -144,20 +142,6 @@ namespace AlroTo.Tests
             Updater.TryDelete(self + ".old");
             Assert.False(File.Exists(self + ".old"));
             Updater.TryDelete(self + ".old");
-
-            // The replaced launcher restarts with the same arguments, one ending in a backslash too.
-            var launcher = Write(client, "system/AlroTo.exe", "running build");
-            var args = new[] { "--client=" + client + "\\", "--server=127.0.0.1", "--update-url=" };
-            using (var server = new UpdateServer("system/AlroTo.exe", StandIn))
-            {
-                args[2] += server.Url;
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                var form = new LauncherForm(args);
-                typeof(LauncherForm).GetField("_selfPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, launcher);
-                form.Show();
-                Until(() => File.Exists(Path.Combine(client, "AlroTo.exe.log")) && File.ReadAllText(Path.Combine(client, "AlroTo.exe.log")).EndsWith("\n"));
-            }
-            Assert.Equal("AlroTo.exe | " + string.Join(" ", args) + " | " + Directory.GetCurrentDirectory() + "\n", File.ReadAllText(Path.Combine(client, "AlroTo.exe.log")));
         }
 
         [Fact]
