@@ -56,7 +56,7 @@ namespace AlroTo
         private readonly Font _font     = new Font("Tahoma", 11, GraphicsUnit.Pixel);
         private readonly Font _newsFont = new Font("Tahoma", 12, GraphicsUnit.Pixel);
         private readonly Font _titleFont = new Font("Georgia", 13, FontStyle.Bold, GraphicsUnit.Pixel);
-        private readonly Font _logoFont  = new Font("Georgia", 18, FontStyle.Regular, GraphicsUnit.Pixel);
+        private readonly Font _headingFont = new Font("Georgia", 18, FontStyle.Regular, GraphicsUnit.Pixel);
 
         /// <summary>
         /// True while RunUpdate runs; it blocks Start, Check and Enter so the client is not
@@ -184,7 +184,7 @@ namespace AlroTo
             // News box: translucent panel, heading, server state on the right, posts below.
             using (SolidBrush panel = new SolidBrush(Color.FromArgb(150, 6, 14, 26))) g.FillRectangle(panel, NewsBox);
             using (Pen border = new Pen(Color.FromArgb(90, 120, 160, 200))) g.DrawRectangle(border, NewsBox);
-            DrawText(g, "Server news", _logoFont, TitleColor, new Rectangle(NewsBox.X + 16, NewsBox.Y + 10, 400, 30), StringAlignment.Near);
+            DrawText(g, "Server news", _headingFont, TitleColor, new Rectangle(NewsBox.X + 16, NewsBox.Y + 10, 400, 30), StringAlignment.Near);
             DrawText(g, "● " + _serverState, _font, _serverColor,
                      new Rectangle(NewsBox.Right - 216, NewsBox.Y + 18, 200, 16), StringAlignment.Far);
             // With no parsed posts the plain-text _news fills the box; otherwise only dates are
